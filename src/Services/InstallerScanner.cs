@@ -155,8 +155,9 @@ public static class InstallerScanner
         try
         {
             using var stream = File.OpenRead(info.FullName);
-            // Joliet is read so that long and mixed-case names keep their .exe/.msi endings.
-            using var iso = new CDReader(stream, joliet: true);
+            // Joliet is read so that long and mixed-case names keep their .exe/.msi endings, and
+            // the ISO 9660 version suffix (";1") is hidden so that names end with them.
+            using var iso = new CDReader(stream, joliet: true, hideVersions: true);
 
             // Searches every directory in the image, not just the root.
             installerEntries = iso.Root.GetFiles("*.*", SearchOption.AllDirectories)

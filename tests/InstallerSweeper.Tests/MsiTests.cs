@@ -1,0 +1,59 @@
+using InstallerSweeper.Services;
+using Xunit;
+
+namespace InstallerSweeper.Tests;
+
+public class MsiTests
+{
+    // The ProductCode of Fixtures/Sample.wxs.
+    private const string ProductCode = "{6F1C3A52-8E0B-4D7A-9C21-3B5E7D9A0F14}";
+    private static readonly string SampleMsi = Path.Combine(AppContext.BaseDirectory, "Fixtures", "Sample.msi");
+
+    public MsiTests() => Strings.Current = AppLanguage.English;
+
+    [Fact]
+    public void Check_FindsTheRegisteredProductCode()
+    {
+        using var entry = new RegistryEntry(RegistryEntry.Uninstall, ProductCode, "Sweeper Fixture Package");
+
+        MsiCheckResult result = MsiInstallChecker.Check(SampleMsi);
+
+        Assert.True(result.IsInstalled);
+        Assert.Equal(ProductCode, result.ProductCode);
+        Assert.Equal("Sweeper Fixture Package", result.MatchedDisplayName);
+    }
+
+    [Fact]
+    public void Check_IsFalseWhenNothingIsRegistered_NullForAFileThatIsNotAnMsi()
+    {
+        using var folder = new TempFolder();
+        string notMsi = folder.Write("broken.msi", [1, 2, 3]);
+
+        MsiCheckResult unregistered = MsiInstallChecker.Check(SampleMsi);
+        MsiCheckResult broken = MsiInstallChecker.Check(notMsi);
+
+        Assert.False(unregistered.IsInstalled);
+        Assert.Equal(ProductCode, unregistered.ProductCode);
+        Assert.Null(broken.IsInstalled);
+        Assert.Contains("MsiOpenPackageEx", broken.Detail);
+    }
+
+    [Fact]
+    public void Scan_MarksInstalledMsiAndZippedMsiAndPreselectsThem()
+    {
+        using var folder = new TempFolder();
+        File.Copy(SampleMsi, Path.Combine(folder.Path, "sample.msi"));
+        folder.Zip("sample.zip", "sample.msi", File.ReadAllBytes(SampleMsi));
+        folder.Write("other.msi", [1, 2, 3]);
+        using var entry = new RegistryEntry(RegistryEntry.Uninstall, ProductCode, "Sweeper Fixture Package");
+
+        var rows = InstallerScanner.Scan(folder.Path).ToDictionary(c => c.FileName);
+
+        Assert.Equal(Strings.MsiInstalled("Sweeper Fixture Package"), rows["sample.msi"].Reason);
+        Assert.Equal(("◯", "◯", true), (rows["sample.msi"].IsInstallerMark, rows["sample.msi"].InstallStatus, rows["sample.msi"].IsSelected));
+        Assert.Equal(Strings.ContainerEntryInstalled("ZIP", "sample.msi", "Sweeper Fixture Package"), rows["sample.zip"].Reason);
+        Assert.Equal(("△", "◯", true), (rows["sample.zip"].IsInstallerMark, rows["sample.zip"].InstallStatus, rows["sample.zip"].IsSelected));
+        Assert.Equal(Strings.InstallStatusUnknown, rows["other.msi"].Reason);
+        Assert.Equal(("◯", "？", false), (rows["other.msi"].IsInstallerMark, rows["other.msi"].InstallStatus, rows["other.msi"].IsSelected));
+    }
+}
