@@ -5,7 +5,7 @@ cd "$(dirname "$0")/.."
 
 if ! command -v wine >/dev/null 2>&1; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y wine64
+    DEBIAN_FRONTEND=noninteractive apt-get install -y wine wine64
 fi
 
 rid=win-x64

@@ -49,11 +49,9 @@ public class MsiTests
 
         var rows = InstallerScanner.Scan(folder.Path).ToDictionary(c => c.FileName);
 
-        Assert.Equal(Strings.MsiInstalled("Sweeper Fixture Package"), rows["sample.msi"].Reason);
-        Assert.Equal(("◯", "◯", true), (rows["sample.msi"].IsInstallerMark, rows["sample.msi"].InstallStatus, rows["sample.msi"].IsSelected));
-        Assert.Equal(Strings.ContainerEntryInstalled("ZIP", "sample.msi", "Sweeper Fixture Package"), rows["sample.zip"].Reason);
-        Assert.Equal(("△", "◯", true), (rows["sample.zip"].IsInstallerMark, rows["sample.zip"].InstallStatus, rows["sample.zip"].IsSelected));
-        Assert.Equal(Strings.InstallStatusUnknown, rows["other.msi"].Reason);
-        Assert.Equal(("◯", "？", false), (rows["other.msi"].IsInstallerMark, rows["other.msi"].InstallStatus, rows["other.msi"].IsSelected));
+        ScanTests.AssertRow(rows["sample.msi"], Strings.MsiInstalled("Sweeper Fixture Package"), "◯", "◯", true);
+        ScanTests.AssertRow(rows["sample.zip"],
+            Strings.ContainerEntryInstalled("ZIP", "sample.msi", "Sweeper Fixture Package"), "△", "◯", true);
+        ScanTests.AssertRow(rows["other.msi"], Strings.InstallStatusUnknown, "◯", "？", false);
     }
 }

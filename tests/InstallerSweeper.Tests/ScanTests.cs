@@ -17,7 +17,7 @@ public class ScanTests
     private static Dictionary<string, InstallerCandidate> ScanByName(string folder) =>
         InstallerScanner.Scan(folder).ToDictionary(c => c.FileName);
 
-    private static void AssertRow(InstallerCandidate row, string reason, string installerMark, string installStatus, bool isSelected)
+    internal static void AssertRow(InstallerCandidate row, string reason, string installerMark, string installStatus, bool isSelected)
     {
         Assert.Equal(reason, row.Reason);
         Assert.Equal(installerMark, row.IsInstallerMark);
