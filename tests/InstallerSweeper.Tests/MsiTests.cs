@@ -47,7 +47,7 @@ public class MsiTests
         folder.Write("other.msi", [1, 2, 3]);
         using var entry = new RegistryEntry(RegistryEntry.Uninstall, ProductCode, "Sweeper Fixture Package");
 
-        var rows = InstallerScanner.Scan(folder.Path).ToDictionary(c => c.FileName);
+        var rows = ScanTests.ScanByName(folder.Path);
 
         ScanTests.AssertRow(rows["sample.msi"], Strings.MsiInstalled("Sweeper Fixture Package"), "◯", "◯", true);
         ScanTests.AssertRow(rows["sample.zip"],

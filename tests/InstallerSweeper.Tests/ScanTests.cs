@@ -14,7 +14,7 @@ public class ScanTests
 
     public ScanTests() => Strings.Current = AppLanguage.English;
 
-    private static Dictionary<string, InstallerCandidate> ScanByName(string folder) =>
+    internal static Dictionary<string, InstallerCandidate> ScanByName(string folder) =>
         InstallerScanner.Scan(folder).ToDictionary(c => c.FileName);
 
     internal static void AssertRow(InstallerCandidate row, string reason, string installerMark, string installStatus, bool isSelected)
