@@ -36,9 +36,11 @@ public class JobTests
         using var folder = new TempFolder();
         string file = Path.Combine(folder.Path, "nested", "settings.json");
 
-        AppSettingsStore.Save(new AppSettings { TargetFolderPath = @"C:\Downloads", Language = "ja" }, file);
+        var settings = new AppSettings { TargetFolderPath = @"C:\Downloads", Language = "ja" };
 
-        Assert.Equal(new AppSettings { TargetFolderPath = @"C:\Downloads", Language = "ja" }, AppSettingsStore.Load(file));
+        AppSettingsStore.Save(settings, file);
+
+        Assert.Equal(settings, AppSettingsStore.Load(file));
     }
 
     [Fact]
