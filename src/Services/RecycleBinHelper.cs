@@ -14,6 +14,8 @@ public static class RecycleBinHelper
     private const ushort FOF_ALLOWUNDO = 0x0040;
     private const ushort FOF_NOCONFIRMATION = 0x0010;
     private const ushort FOF_SILENT = 0x0004;
+    private const ushort FOF_WANTNUKEWARNING = 0x4000;
+    private const int ERROR_CANCELLED = 1223;
 
     /// <summary>
     /// Field order and the Unicode CharSet must match the native SHFILEOPSTRUCTW layout. Reordering
@@ -43,21 +45,23 @@ public static class RecycleBinHelper
     public static void MoveToRecycleBin(string fullPath)
     {
         // FOF_ALLOWUNDO is what sends the file to the Recycle Bin instead of deleting it. The
-        // other two flags suppress the shell's confirmation and progress UI.
+        // next two flags suppress the shell's confirmation and progress UI, and FOF_WANTNUKEWARNING
+        // still asks before a file that cannot be recycled would be deleted for good.
         var fileOp = new SHFILEOPSTRUCT
         {
             wFunc = FO_DELETE,
             // pFromは NULL終端を二重にした文字列が必要（ドキュメント通り）
             pFrom = fullPath + "\0\0",
-            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT
+            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_WANTNUKEWARNING
         };
 
         int result = SHFileOperation(ref fileOp);
         // Any nonzero return becomes an IOException carrying the code, so callers can collect
-        // per-file failures.
-        if (result != 0)
+        // per-file failures. A permanent delete that the user declined returns 0 and is reported as
+        // ERROR_CANCELLED.
+        if (result != 0 || fileOp.fAnyOperationsAborted)
         {
-            throw new IOException(Strings.RecycleBinMoveFailed(result));
+            throw new IOException(Strings.RecycleBinMoveFailed(result != 0 ? result : ERROR_CANCELLED));
         }
     }
 }

@@ -169,7 +169,8 @@ public static class Strings
           "The file name has no installer-related keywords; this may be a general-purpose executable");
 
     /// <summary>
-    /// resultCode is the raw SHFileOperation return value, shown in decimal.
+    /// resultCode is the raw SHFileOperation return value, or ERROR_CANCELLED (1223) for a declined
+    /// permanent delete, shown in decimal.
     /// </summary>
     public static string RecycleBinMoveFailed(int resultCode) =>
         T($"ゴミ箱への移動に失敗しました (コード: {resultCode})", $"Failed to move to the Recycle Bin (code: {resultCode})");
