@@ -63,7 +63,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// ラジオボタン相当のメニュー項目 (C.10.1) の IsChecked を、現在の選択言語に同期する。
+    /// ラジオボタン相当のメニュー項目の IsChecked を、現在の選択言語に同期する。
     /// </summary>
     private void UpdateLanguageMenuCheckState()
     {
@@ -72,8 +72,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// XAML に直接書かれている UI 文言を、現在の選択言語で再取得して表示し直す
-    /// (C.10.3 単一言語 UI の言語切替経路)。
+    /// XAML に直接書かれている UI 文言を、現在の選択言語で再取得して表示し直す。
     /// </summary>
     private void ApplyLocalizedText()
     {
@@ -106,7 +105,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// 言語切替・対象フォルダ変更の度に設定ファイルへ反映する。保存失敗 (IOException)
-    /// でアプリ内の動作を止めない (C.12.3)。
+    /// でアプリ内の動作を止めない。
     /// </summary>
     private void SaveSettings()
     {
@@ -124,7 +123,7 @@ public partial class MainWindow : Window
         }
         catch (IOException)
         {
-            // 設定保存に失敗してもアプリケーションは継続する (C.12.3)。
+            // 設定保存に失敗してもアプリケーションは継続する。
         }
     }
 
@@ -148,7 +147,7 @@ public partial class MainWindow : Window
         ApplyLocalizedText();
         SaveSettings();
 
-        // FR-31: スキャン結果表示中なら、同じ結果を選択言語で再表示する。
+        // スキャン結果表示中なら、同じ結果を選択言語で再表示する。
         if (_candidates.Count > 0)
         {
             // This scans the current folder again rather than relabeling existing rows, so the
@@ -234,7 +233,7 @@ public partial class MainWindow : Window
             }
             catch (IOException)
             {
-                // ログ出力に失敗してもスキャン結果の表示は継続する (C.12.3)。
+                // ログ出力に失敗してもスキャン結果の表示は継続する。
             }
         }
         catch (Exception ex)

@@ -18,7 +18,7 @@ public partial class ThirdPartyNoticesWindow : Window
     /// <summary>
     /// 組み込みリソースから ThirdPartyNotices.md を読み込む。本文自体はフォーマットを
     /// 変えるとライセンス条項の原文改変になり得るため表示用に整形せず原文のままにするが、
-    /// リソースの読み込み失敗メッセージだけは表示言語に合わせる (57-6)。
+    /// リソースの読み込み失敗メッセージだけは表示言語に合わせる。
     /// </summary>
     private static string LoadNotices()
     {

@@ -1,11 +1,11 @@
 namespace InstallerSweeper.Services;
 
 /// <summary>
-/// アプリ全体の永続設定 (設計書 C.12.2)。
+/// アプリ全体の永続設定。
 /// </summary>
 public record AppSettings
 {
-    /// <summary>最後に選択した対象フォルダのパス (NFR-1 の記憶)。</summary>
+    /// <summary>最後に選択した対象フォルダのパス。</summary>
     public string? TargetFolderPath { get; init; }
 
     /// <summary>最後に選択した言語。"ja" / "en" / null (未設定)。</summary>

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace InstallerSweeper.Services;
 
 /// <summary>
-/// 設定ファイルの読み書き (設計書 C.12.2)。
+/// 設定ファイルの読み書き。
 /// 保存先: %LOCALAPPDATA%\InstallerSweeper\settings.json
 /// </summary>
 public static class AppSettingsStore
@@ -37,7 +37,7 @@ public static class AppSettingsStore
         }
         catch (Exception ex) when (ex is IOException or JsonException)
         {
-            // 設定ファイルの壊れ・アクセス失敗は無視して既定値で起動を継続する (C.12.3)。
+            // 設定ファイルの壊れ・アクセス失敗は無視して既定値で起動を継続する。
             return new AppSettings();
         }
     }

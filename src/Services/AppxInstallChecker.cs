@@ -4,11 +4,11 @@ namespace InstallerSweeper.Services;
 
 /// <summary>
 /// Windows ストア (Appx/MSIX) で導入済みのアプリパッケージを、現在のユーザーの
-/// Appx パッケージ登録情報から表示名の一覧として取得する (設計書 C.3.1)。
+/// Appx パッケージ登録情報から表示名の一覧として取得する。
 /// </summary>
 public static class AppxInstallChecker
 {
-    // 現在のユーザーにインストール済みの Appx パッケージ情報 (設計書 C.3.1)。
+    // 現在のユーザーにインストール済みの Appx パッケージ情報。
     // 現在のユーザーの Classes 配下 (HKCU 側) を直接読む。
     private const string PackagesKeyPath =
         @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages";
