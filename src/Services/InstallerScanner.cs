@@ -343,15 +343,15 @@ public static class InstallerScanner
     private static (string reason, string diagnostic, string? installerMark, string installStatus) BuildMsiReason(FileInfo info)
     {
         var result = MsiInstallChecker.Check(info.FullName);
-        string installedStatus = result.IsInstalled == true
+        string reason = result.IsInstalled == true
             ? Strings.MsiInstalled(result.MatchedDisplayName ?? Strings.GenericSoftwareName)
             : result.IsInstalled == false
                 ? Strings.NotCurrentlyInstalled
                 : Strings.InstallStatusUnknown;
-        string installerMark = result.IsInstalled == true ? YesMark : UnknownMark;
+        string installStatus = result.IsInstalled == true ? YesMark : UnknownMark;
         // The third item is always ◯ for an .msi. The status is ◯ only when it is installed, so
         // "not installed" and "unknown" both stay unselected and differ only in their reason.
-        return (installedStatus, result.Detail, YesMark, installerMark);
+        return (reason, result.Detail, YesMark, installStatus);
     }
 
     // .exeはファイル名のキーワードとバージョン情報（ProductName）から、インストール済みかを推定する。

@@ -22,7 +22,7 @@ public readonly record struct MsiCheckResult(
 /// (ProductCode)と、同じ製品系列の全バージョンを括る識別子「アップグレードコード」
 /// (UpgradeCode)だけを取り出す。
 ///
-/// 【EXE判定(InstalledProgramChecker)との違い】
+/// 【EXE判定(ExeInstallChecker)との違い】
 /// EXE判定は製品名の文字列照合。MSIにはProductCodeというWindowsが保証する一意識別子があるため、
 /// ファイル名や表記ゆれに依存しない確実な判定ができる。
 ///
@@ -107,9 +107,9 @@ public static class MsiInstallChecker
                 string? relatedDisplayName = null;
                 // The name comes only from an Uninstall key under the same roots. If none exists,
                 // IsInstalled stays true and MatchedDisplayName is null.
-                if (relatedProductCode is not null && IsProductCodeInstalled(relatedProductCode, out _, out string? d))
+                if (relatedProductCode is not null && IsProductCodeInstalled(relatedProductCode, out _, out string? displayName))
                 {
-                    relatedDisplayName = d;
+                    relatedDisplayName = displayName;
                 }
 
                 return new MsiCheckResult(

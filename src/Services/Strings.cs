@@ -48,7 +48,7 @@ public static class Strings
     /// </summary>
     private static string T(string ja, string en) => Current == AppLanguage.Japanese ? ja : en;
 
-    // MainWindow / ProgramListWindow 共通
+    // MainWindow の見出し・ボタン
     public static string WindowTitle => "Installer Sweeper";
 
     public static string TargetFolderLabel => T("対象フォルダ:", "Target folder:");
@@ -132,10 +132,10 @@ public static class Strings
     /// </summary>
     public static string ContainerEntriesDetectedNoMatch(string containerLabel, int count)
     {
-        string k = $"{containerLabel}内に.exe/.msiを{count}件検出しましたが、インストール済みとの一致は確認できませんでした";
-        string e = $"Detected {count} .exe/.msi entr{(count == 1 ? "y" : "ies")} inside the {containerLabel}, " +
+        string ja = $"{containerLabel}内に.exe/.msiを{count}件検出しましたが、インストール済みとの一致は確認できませんでした";
+        string en = $"Detected {count} .exe/.msi entr{(count == 1 ? "y" : "ies")} inside the {containerLabel}, " +
                    "but none matched an installed program";
-        return T(k, e);
+        return T(ja, en);
     }
 
     public static string ContainerEntryInstalled(string containerLabel, string entryName, string matchedName) =>
