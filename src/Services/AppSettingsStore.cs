@@ -50,7 +50,7 @@ public static class AppSettingsStore
         filePath ??= DefaultFilePath;
 
         // CreateDirectory does nothing when the folder already exists, so every save may call it.
-        string? directory = Path.GetDirectoryName(filePath)!;
+        string directory = Path.GetDirectoryName(filePath)!;
         Directory.CreateDirectory(directory);
 
         string json = JsonSerializer.Serialize(settings);

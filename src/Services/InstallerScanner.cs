@@ -47,7 +47,7 @@ public static class InstallerScanner
     private static IEnumerable<InstallerCandidate> ScanExtension(
         string downloadsPath,
         string extension,
-        Func<FileInfo, (string reason, string diagnostic, string? installerMark, string installStatus)> buildReason)
+        Func<FileInfo, (string reason, string diagnostic, string installerMark, string installStatus)> buildReason)
     {
         // 拡張子でのフィルタリングはOSに委ねるが、念のためExtensionでもう一度確認する。
         foreach (var fullPath in Directory.EnumerateFiles(downloadsPath, "*" + extension))
@@ -81,7 +81,7 @@ public static class InstallerScanner
 
     // ISO/ZIPなど、中身を確認できない形式に付ける理由＋「判定材料」の組み立て。Reasonは見たまま、
     // Diagnosticには「元になった情報そのもの」を入れる。未判定なので「？」。
-    private static (string reason, string diagnostic, string? installerMark, string installStatus) BuildCautiousReason(FileInfo info, string kind)
+    private static (string reason, string diagnostic, string installerMark, string installStatus) BuildCautiousReason(FileInfo info, string kind)
     {
         string reason = Strings.CautiousReason(kind);
         string diagnostic = $"拡張子={kind}によるルールベース判定（インストール状態などの追加確認は行っていない）";
@@ -91,7 +91,7 @@ public static class InstallerScanner
 
     // ZIP内部に.exe/.msiが見つかったとき、それがインストール済みかを判定して
     // 理由の文言を変えるためのメソッド。
-    internal static (string reason, string diagnostic, string? installerMark, string installStatus) BuildZipReason(FileInfo info, IReadOnlyList<string> installedDisplayNames)
+    internal static (string reason, string diagnostic, string installerMark, string installStatus) BuildZipReason(FileInfo info, IReadOnlyList<string> installedDisplayNames)
     {
         // Declared outside the try so that a failure while checking entries still leaves the found
         // list for the count-based result below.
@@ -149,7 +149,7 @@ public static class InstallerScanner
 
     // ISO内部に.msi/.exeが見つかったとき、それがインストール済みかを判定して
     // 理由の文言を変えるためのメソッド。
-    internal static (string reason, string diagnostic, string? installerMark, string installStatus) BuildIsoReason(FileInfo info, IReadOnlyList<string> installedDisplayNames)
+    internal static (string reason, string diagnostic, string installerMark, string installStatus) BuildIsoReason(FileInfo info, IReadOnlyList<string> installedDisplayNames)
     {
         var installerEntries = new List<DiscUtils.DiscFileInfo>();
         try
@@ -340,7 +340,7 @@ public static class InstallerScanner
         return null;
     }
 
-    private static (string reason, string diagnostic, string? installerMark, string installStatus) BuildMsiReason(FileInfo info)
+    private static (string reason, string diagnostic, string installerMark, string installStatus) BuildMsiReason(FileInfo info)
     {
         var result = MsiInstallChecker.Check(info.FullName);
         string reason = result.IsInstalled == true
@@ -355,7 +355,7 @@ public static class InstallerScanner
     }
 
     // .exeはファイル名のキーワードとバージョン情報（ProductName）から、インストール済みかを推定する。
-    private static (string reason, string diagnostic, string? installerMark, string installStatus) BuildExeReason(FileInfo info, IReadOnlyList<string> installedDisplayNames)
+    private static (string reason, string diagnostic, string installerMark, string installStatus) BuildExeReason(FileInfo info, IReadOnlyList<string> installedDisplayNames)
     {
         // Lower-casing makes the ordinal Contains ignore case for the Latin keywords. The Japanese
         // keyword is unchanged by it.
@@ -405,7 +405,7 @@ public static class InstallerScanner
         }
 
         // 左の記号はファイル名キーワードの有無で、InstallStatusはインストール済みと推定できたかで決める。
-        string? installerMark = hasInstallerKeyword ? LikelyMark : UnknownMark;
+        string installerMark = hasInstallerKeyword ? LikelyMark : UnknownMark;
         // A loose .exe can reach △ at most, never ◯.
         string installStatus = isInstalled ? LikelyMark : UnknownMark;
         if (isInstalled)
