@@ -134,7 +134,7 @@ public static class Strings
     {
         string ja = $"{containerLabel}内に.exe/.msiを{count}件検出しましたが、インストール済みとの一致は確認できませんでした";
         string en = $"Detected {count} .exe/.msi entr{(count == 1 ? "y" : "ies")} inside the {containerLabel}, " +
-                   "but none matched an installed program";
+                    "but none matched an installed program";
         return T(ja, en);
     }
 
